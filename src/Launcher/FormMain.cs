@@ -283,7 +283,7 @@ namespace Launcher
 					var FileList = pFolder.GetFiles();
 					for (var i = 0; i < FileList.Length; i++)
 					{
-						var destFile = FileList[i].FullName.Replace("\\UpdateFiles\\Main", "\\Beauty\\");
+						var destFile = FileList[i].FullName.Replace(Path.Combine("UpdateFiles", "Main"), "Beauty");
 						var parentDir = Path.GetDirectoryName(destFile);
 						if (!Directory.Exists(parentDir))
 						{
