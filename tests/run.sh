@@ -31,6 +31,12 @@ start() {
 	rm -rf "$app/Logs"
 	(cd "$app" && HOME=$home MONO_IOMAP=all exec mono Launcher.exe) & pid=$!
 }
+# presses Enter on the message box titled $1 once it shows
+dismiss() {
+	box=$1
+	within 'w=$(for w in $(xdotool search --onlyvisible --name ""); do [ "$(xdotool getwindowname $w)" = "$box" ] && echo $w; done); [ -n "$w" ]' &&
+		xdotool windowfocus $w key Return
+}
 # waits for the launcher to end by itself; exited is its exit code
 finish() {
 	within '! kill -0 $pid 2>/dev/null' && wait $pid
@@ -50,10 +56,23 @@ check "background: the image that LoginBg names was asked for" 'grep -q "GET /bg
 check "UI cache: a newer UIVersion clears Beauty/UI and is saved" '[ ! -e "$app/Beauty/UI" ] && grep -q "\"UIVersion\": \"1\"" "$app/config.json"'
 
 echo two > "$srv/a.txt"
+cp "$srv/Skin/main.css" "$tmp/main.css"
 mkdir "$app/Beauty/UI" && touch "$app/Beauty/UI/cache.html"
 start; finish
 check "update: a changed file alone is downloaded again" '[ "$(cat "$app"/Logs/*.log | grep -c 下载需要更新的文件)" = 1 ] && logged "下载需要更新的文件.*a\.txt" && cmp -s "$srv/a.txt" "$app/Beauty/a.txt"'
 check "UI cache: an equal UIVersion leaves Beauty/UI alone" '[ -e "$app/Beauty/UI/cache.html" ]'
+
+echo three > "$srv/a.txt"
+echo new > "$srv/Skin/main.css"
+rm "$app/Beauty/args.txt"
+mkdir "$app/UpdateFiles/Main/a.txt"
+start; dismiss 提醒; finish
+check "failure: a failed download stops the update, moves nothing and starts no client" '[ $exited = 0 ] && cmp -s "$app/Beauty/Skin/main.css" "$tmp/main.css" && [ ! -e "$app/Beauty/args.txt" ]'
+
+rmdir "$app/UpdateFiles/Main/a.txt"
+rm "$app/Beauty/a.txt" && mkdir -p "$app/Beauty/a.txt/old"
+start; dismiss 错误信息; finish
+check "failure: a file that can't be moved into Beauty starts no client" '[ $exited = 0 ] && [ ! -e "$app/Beauty/args.txt" ]'
 
 kill $server; wait $server
 start

@@ -258,9 +258,13 @@ namespace Launcher
 				var downloadPath = AppDomain.CurrentDomain.BaseDirectory + "\\UpdateFiles\\Main";
 				if (!Directory.Exists(downloadPath))
 					Directory.CreateDirectory(downloadPath);
-				CheckFolder(folderMain, AppDomain.CurrentDomain.BaseDirectory + "\\Beauty\\", downloadPath);
+				if (!CheckFolder(folderMain, AppDomain.CurrentDomain.BaseDirectory + "\\Beauty\\", downloadPath))
+					return;
 				var ret = UpdateFile(downloadPath);
-				StartApp();
+				if (ret)
+					StartApp();
+				else
+					this.Close();
 
 			}
 			catch (Exception ex)
@@ -300,6 +304,7 @@ namespace Launcher
 						}
 						catch 
 						{ 
+							throw;
 						}
 					}
 					DirectoryInfo[] FolderList = pFolder.GetDirectories();
@@ -334,7 +339,7 @@ namespace Launcher
 			Close();
 		}
 
-		private void CheckFolder(JObject jo, string appPath, string downloadPath)
+		private bool CheckFolder(JObject jo, string appPath, string downloadPath)
         {
             if (!Directory.Exists(downloadPath)) Directory.CreateDirectory(downloadPath);
             
@@ -385,7 +390,7 @@ namespace Launcher
                             {
                                 myLoger.Info("下载文件失败(" + times + ")：" + fileName);
                                 DownloadError("下载文件失败(" + times + ")：" + fileName);
-                                break;
+                                return false;
                             }
                             System.Threading.Thread.Sleep(500);
                         }
@@ -394,6 +399,7 @@ namespace Launcher
                     {
                         myLoger.Error("下载更新文件出错。" + _file.ToString(), ex1);
                         DownloadError("下载文件出错：" + fileName);
+                        return false;
                     }
                 }
                 checkFileAmount++;
@@ -410,9 +416,10 @@ namespace Launcher
 				var tempDownPath = downloadPath + "\\" +  folefPath + "\\";
 				tempPath = tempPath.Replace(@"\\", @"\");
 				tempDownPath = tempDownPath.Replace(@"\\", @"\");
-				this.CheckFolder(_folder, tempPath, tempDownPath);
+				if (!this.CheckFolder(_folder, tempPath, tempDownPath))
+					return false;
             }
-               
+            return true;
 
         }
 
