@@ -31,11 +31,14 @@ start() {
 	rm -rf "$app/Logs"
 	(cd "$app" && HOME=$home MONO_IOMAP=all exec mono Launcher.exe) & pid=$!
 }
-# presses Enter on the message box titled $1 once it shows
+# the visible windows titled $box
+boxes() {
+	for w in $(xdotool search --onlyvisible --name ""); do [ "$(xdotool getwindowname $w)" = "$box" ] && echo $w; done
+}
+# presses Enter on the message box titled $1 once it shows, until it has gone
 dismiss() {
 	box=$1
-	within 'w=$(for w in $(xdotool search --onlyvisible --name ""); do [ "$(xdotool getwindowname $w)" = "$box" ] && echo $w; done); [ -n "$w" ]' &&
-		xdotool windowfocus $w key Return
+	within '[ -n "$(boxes)" ]' && within '[ -z "$(boxes)" ] || { xdotool windowfocus $(boxes | head -1) key Return; false; }'
 }
 # waits for the launcher to end by itself; exited is its exit code
 finish() {
