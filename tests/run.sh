@@ -59,7 +59,6 @@ check "background: the image that LoginBg names was asked for" 'grep -q "GET /bg
 check "UI cache: a newer UIVersion clears Beauty/UI and is saved" '[ ! -e "$app/Beauty/UI" ] && grep -q "\"UIVersion\": \"1\"" "$app/config.json"'
 
 echo two > "$srv/a.txt"
-cp "$srv/Skin/main.css" "$tmp/main.css"
 mkdir "$app/Beauty/UI" && touch "$app/Beauty/UI/cache.html"
 start; finish
 check "update: a changed file alone is downloaded again" '[ "$(cat "$app"/Logs/*.log | grep -c 下载需要更新的文件)" = 1 ] && logged "下载需要更新的文件.*a\.txt" && cmp -s "$srv/a.txt" "$app/Beauty/a.txt"'
@@ -70,7 +69,7 @@ echo new > "$srv/Skin/main.css"
 rm "$app/Beauty/args.txt"
 mkdir "$app/UpdateFiles/Main/a.txt"
 start; dismiss 提醒; finish
-check "failure: a failed download stops the update, moves nothing and starts no client" '[ $exited = 0 ] && cmp -s "$app/Beauty/Skin/main.css" "$tmp/main.css" && [ ! -e "$app/Beauty/args.txt" ]'
+check "failure: a failed download stops the update, moves nothing and starts no client" '[ $exited = 0 ] && [ "$(cat "$app/Beauty/Skin/main.css")" = css ] && [ ! -e "$app/Beauty/args.txt" ]'
 
 rmdir "$app/UpdateFiles/Main/a.txt"
 rm "$app/Beauty/a.txt" && mkdir -p "$app/Beauty/a.txt/old"
