@@ -2,7 +2,7 @@
 # End-to-end tests: the built Launcher.exe, run under Mono as users run it, in a scratch copy of its
 # build output, against the update server stand-in serving a scratch client folder.
 set -u
-[ -n "${DISPLAY:-}" ] || exec xvfb-run -a bash "$0" "$@"
+[ -n "${DISPLAY:-}" ] || exec xvfb-run -a -s -noreset bash "$0" "$@"
 cd "$(dirname "$0")/.."
 dotnet build -c Release -nologo -v q src/Launcher/Launcher.csproj || exit 1
 dotnet build -c Release -nologo -v q stubs/BeautyClient/BeautyClient.csproj || exit 1
