@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using Launcher.Core;
 
 using Newtonsoft.Json.Linq;
-using Microsoft.CSharp.RuntimeBinder;
 using System.Diagnostics;
 using IWshRuntimeLibrary;
 using System.Runtime.InteropServices;

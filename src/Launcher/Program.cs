@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.IO;
 using System.Security.Cryptography;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace Launcher
 {
