@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -23,14 +22,14 @@ namespace Launcher
 		[STAThread]
 		private static void Main()
 		{
-			bool flag = false;
-			Mutex mutex = new Mutex(false, "Launcher At MelvaNor168", out flag);
-			if (!flag)
+			bool createdNew = false;
+			Mutex mutex = new Mutex(false, "Launcher At MelvaNor168", out createdNew);
+			if (!createdNew)
 			{
-				Process instance = Program.GetExistProcess();
+				Process instance = GetExistProcess();
 				if (instance != null)
 				{
-					Program.SetForegroud(instance);
+					SetForeground(instance);
 					Application.Exit();
 					return;
 				}
@@ -43,10 +42,8 @@ namespace Launcher
 		private static Process GetExistProcess()
 		{
 			Process currentProcess = Process.GetCurrentProcess();
-			IEnumerator enumerator = Process.GetProcessesByName(currentProcess.ProcessName).GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (Process process in Process.GetProcessesByName(currentProcess.ProcessName))
             {
-                Process process = (Process)enumerator.Current;
                 if (process.Id != currentProcess.Id && Assembly.GetExecutingAssembly().Location == currentProcess.MainModule.FileName)
                 {
                     return process;
@@ -55,7 +52,7 @@ namespace Launcher
             return null;
 		}
 
-		private static void SetForegroud(Process instance)
+		private static void SetForeground(Process instance)
 		{
 			IntPtr mainWindowHandle = instance.MainWindowHandle;
 			if (mainWindowHandle != IntPtr.Zero)
@@ -97,8 +94,8 @@ namespace Launcher
 					DirectoryInfo[] FolderList = pFolder.GetDirectories();
 					for (var f = 0; f < FolderList.Length; f++)
 					{
-						var str = UpdateFile(FolderList[f].FullName);
-						if (str == false)
+						var ret = UpdateFile(FolderList[f].FullName);
+						if (ret == false)
 						{
 							return false;
 						}
@@ -139,10 +136,10 @@ namespace Launcher
 		public static string Md5(string prestr, Encoding enc)
 		{
 			StringBuilder sb = new StringBuilder(32);
-			byte[] aa = new System.Security.Cryptography.MD5CryptoServiceProvider().ComputeHash(enc.GetBytes(prestr));
-			for (var i = 0; i < aa.Length; i++)
+			byte[] hash = new System.Security.Cryptography.MD5CryptoServiceProvider().ComputeHash(enc.GetBytes(prestr));
+			for (var i = 0; i < hash.Length; i++)
 			{
-				sb.Append(aa[i].ToString("x").PadLeft(2, '0'));
+				sb.Append(hash[i].ToString("x").PadLeft(2, '0'));
 			}
 			return sb.ToString();
 		}
