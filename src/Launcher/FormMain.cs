@@ -67,10 +67,10 @@ namespace Launcher
             picLogo.Top = 24;
             picLogo.BackColor = Color.Transparent;
 
-            var appath = AppDomain.CurrentDomain.BaseDirectory + @"\Beauty";
-            if (!Directory.Exists(appath))
+            var appPath = AppDomain.CurrentDomain.BaseDirectory + @"\Beauty";
+            if (!Directory.Exists(appPath))
             {
-                Directory.CreateDirectory(appath);
+                Directory.CreateDirectory(appPath);
             }
 			cfg.LoadFromFile();
 
@@ -78,9 +78,9 @@ namespace Launcher
             threadImg.IsBackground = true;
             threadImg.Start();
             checkFileAmount = 0;
-            Thread th1 = new Thread(CheckUpdate);
-            th1.IsBackground = true;
-            th1.Start();
+            Thread threadUpdate = new Thread(CheckUpdate);
+            threadUpdate.IsBackground = true;
+            threadUpdate.Start();
 
             this.CreateDesktopLnk();
         }
@@ -92,8 +92,8 @@ namespace Launcher
 			var html = NetHelper.GetUrlSrouce(SoftConfig.Instance.ApiUrl + "/Software/LoginBg");
 			try
 			{
-				var dy = JObject.Parse(html);
-				defaultImg = dy["url"].ToString();
+				var bgInfo = JObject.Parse(html);
+				defaultImg = bgInfo["url"].ToString();
 			}
 			catch (Exception ex)
 			{
@@ -157,9 +157,9 @@ namespace Launcher
 		private void StartApp()
         {
 			var pFolder = new DirectoryInfo(Application.StartupPath + "\\Beauty\\");
-			var av = pFolder.FullName + "\\BeautyClient.exe";
-			var m5 = Md5(string.Concat("Bravovia.Beauty", DateTime.Now.ToString("yyyyMMdd")), Encoding.UTF8);
-			Process.Start(av, " " + m5);
+			var appExe = pFolder.FullName + "\\BeautyClient.exe";
+			var token = Md5(string.Concat("Bravovia.Beauty", DateTime.Now.ToString("yyyyMMdd")), Encoding.UTF8);
+			Process.Start(appExe, " " + token);
             this.Close();
         }
 
@@ -198,10 +198,10 @@ namespace Launcher
 		public static string Md5(string prestr, Encoding enc)
 		{
 			StringBuilder sb = new StringBuilder(32);
-			byte[] aa = new System.Security.Cryptography.MD5CryptoServiceProvider().ComputeHash(enc.GetBytes(prestr));
-			for (var i = 0; i < aa.Length; i++)
+			byte[] hash = new System.Security.Cryptography.MD5CryptoServiceProvider().ComputeHash(enc.GetBytes(prestr));
+			for (var i = 0; i < hash.Length; i++)
 			{
-				sb.Append(aa[i].ToString("x").PadLeft(2, '0'));
+				sb.Append(hash[i].ToString("x").PadLeft(2, '0'));
 			}
 			return sb.ToString();
 		}
@@ -227,8 +227,8 @@ namespace Launcher
 				try
 				{
 					string verUi = NetHelper.GetUrlSrouce(SoftConfig.Instance.ApiUrl + "/Software/UIVersion?v=" + DateTime.Now.ToString("yyyyMMddHHmmss"));
-					var uiO = JObject.Parse(verUi);
-					var UiVersion = Convert.ToInt64(uiO["Version"]);
+					var uiInfo = JObject.Parse(verUi);
+					var UiVersion = Convert.ToInt64(uiInfo["Version"]);
 					var LocalVersion = Convert.ToInt64(SoftConfig.Instance.UIVersion);
 					if (UiVersion > LocalVersion)
 					{
@@ -250,10 +250,10 @@ namespace Launcher
 				var html = NetHelper.GetUrlSrouce(SoftConfig.Instance.ApiUrl + "/Software/Index?v=" + DateTime.Now.ToString("yyyyMMddHHmmss"));
 				var obj = JObject.Parse(html);
 				var folderMain = (JObject)obj.GetValue("folderMain");
-				var str = folderMain.ToString();
-				string str2 = str.Replace("\"md5\":", "");
-				int num = (str.Length - str2.Length) / "\"md5\":".Length;
-				progressBar1.Maximum = num;
+				var folderJson = folderMain.ToString();
+				string withoutMd5 = folderJson.Replace("\"md5\":", "");
+				int fileCount = (folderJson.Length - withoutMd5.Length) / "\"md5\":".Length;
+				progressBar1.Maximum = fileCount;
 				var downloadPath = AppDomain.CurrentDomain.BaseDirectory + "\\UpdateFiles\\Main";
 				if (!Directory.Exists(downloadPath))
 					Directory.CreateDirectory(downloadPath);
@@ -309,8 +309,8 @@ namespace Launcher
 					DirectoryInfo[] FolderList = pFolder.GetDirectories();
 					for (var f = 0; f < FolderList.Length; f++)
 					{
-						var str = UpdateFile(FolderList[f].FullName);
-						if (str == false)
+						var ret = UpdateFile(FolderList[f].FullName);
+						if (ret == false)
 						{
 							return false;
 						}
@@ -366,24 +366,24 @@ namespace Launcher
                 if (blnUpdate)// 需要升级
                 {
                     ShowMsg("正在升级文件：" + fileName.Split('.')[0]);
-                    var downloadFilePath1 = downloadPath + "\\" + fileName;
-                    downloadFilePath1.Replace(@"\\", @"\");
+                    var downloadFilePath = downloadPath + "\\" + fileName;
+                    downloadFilePath.Replace(@"\\", @"\");
                     try
                     {
                         KWebClient wc1 = new KWebClient();
-                        wc1.DownloadFile(_file.GetValue("url").ToString(), downloadFilePath1);
-                        myLoger.Info("下载需要更新的文件：" + downloadFilePath1);
+                        wc1.DownloadFile(_file.GetValue("url").ToString(), downloadFilePath);
+                        myLoger.Info("下载需要更新的文件：" + downloadFilePath);
 
                         string md5 = _file.GetValue("md5").ToString();
                         int times = 1;
-                        while (FileMD5(downloadFilePath1).ToLower() != md5.ToLower())
+                        while (FileMD5(downloadFilePath).ToLower() != md5.ToLower())
                         {
-                            myLoger.Info("下在文件MD5不一致：计算值：" + FileMD5(downloadFilePath1).ToLower() + "服务器值：" + md5.ToLower());
+                            myLoger.Info("下在文件MD5不一致：计算值：" + FileMD5(downloadFilePath).ToLower() + "服务器值：" + md5.ToLower());
 
                             ShowMsg("正在重新下在(" + times + ")：" + fileName);
 
                             KWebClient wc = new KWebClient();
-                            wc.DownloadFile(_file.GetValue("url").ToString(), downloadFilePath1);
+                            wc.DownloadFile(_file.GetValue("url").ToString(), downloadFilePath);
                             times++;
                             if (times > 10)
                             {
@@ -410,9 +410,9 @@ namespace Launcher
 			for (int i = 0; i < it_folders.Count; i++)
 			{
 				var _folder = (JObject)it_folders[i];
-				var folefPath = _folder.GetValue("path").ToString();
-				var tempPath = appPath + "\\" + folefPath + "\\";
-				var tempDownPath = downloadPath + "\\" +  folefPath + "\\";
+				var folderPath = _folder.GetValue("path").ToString();
+				var tempPath = appPath + "\\" + folderPath + "\\";
+				var tempDownPath = downloadPath + "\\" +  folderPath + "\\";
 				tempPath = tempPath.Replace(@"\\", @"\");
 				tempDownPath = tempDownPath.Replace(@"\\", @"\");
 				if (!this.CheckFolder(_folder, tempPath, tempDownPath))
@@ -445,10 +445,7 @@ namespace Launcher
 
         protected override void Dispose(bool disposing)
         {
-            if (!disposing || this.components == null)
-            {
-            }
-            else
+            if (disposing && this.components != null)
             {
                 this.components.Dispose();
             }
